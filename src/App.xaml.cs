@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace DorviTia
+{
+    public partial class App : Application
+    {
+    }
+}
