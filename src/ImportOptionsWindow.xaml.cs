@@ -15,6 +15,11 @@ namespace DorviTia
 {
     public partial class ImportOptionsWindow : Window
     {
+        /// <summary>
+        /// Kept so the mode handler can respect the licence when it re-enables the save box.
+        /// </summary>
+        private bool _paidFeaturesEnabled = true;
+
         public ImportCredentialMode CredentialMode
         {
             get
@@ -39,6 +44,7 @@ namespace DorviTia
         {
             InitializeComponent();
             EntriesList.ItemsSource = entries;
+            EntriesList.SelectAll();
         }
 
         public string TakePassword()
@@ -50,6 +56,7 @@ namespace DorviTia
 
         public void SetPaidFeaturesEnabled(bool enabled)
         {
+            _paidFeaturesEnabled = enabled;
             SaveImportedCredentialsCheck.IsEnabled = enabled;
             // When unlicensed the box is always cleared here, whereas the connection editor keeps
             // an edited profile's values.
@@ -90,9 +97,9 @@ namespace DorviTia
 
             if (SaveImportedCredentialsCheck != null)
             {
-                // The current account uses no typed password, so saving is disabled and unchecked
-                // for it.
-                SaveImportedCredentialsCheck.IsEnabled = CurrentAccountRadio.IsChecked != true;
+                // Saving needs both a licence and a non-current-account mode, since the current
+                // account gives no password to store.
+                SaveImportedCredentialsCheck.IsEnabled = _paidFeaturesEnabled && CurrentAccountRadio.IsChecked != true;
                 if (CurrentAccountRadio.IsChecked == true)
                 {
                     SaveImportedCredentialsCheck.IsChecked = false;
@@ -116,6 +123,12 @@ namespace DorviTia
             {
                 MessageBox.Show(this, "Enter the username and password to use for all imported drives.", "Credentials required", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
+            }
+
+            // Only the rows left selected in the grid are imported.
+            foreach (DriveImportEntry entry in EntriesList.Items)
+            {
+                entry.IsSelected = EntriesList.SelectedItems.Contains(entry);
             }
 
             DialogResult = true;

@@ -14,6 +14,7 @@ using DorviTia.Services;
 using Microsoft.Win32;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -844,7 +845,7 @@ public partial class MainWindow : Window
                         username = prompt.Username;
                         password = prompt.TakePassword();
                     }
-                    else if (options.CredentialMode == ImportCredentialMode.CurrentWindows)
+                    else if (options.CredentialMode == ImportCredentialMode.CurrentWindowsAccount)
                     {
                         username = null;
                         password = null;
@@ -993,13 +994,13 @@ public partial class MainWindow : Window
         await Task.Run(() => _driveService.MapDrive(
             newLetter,
             existing.RemotePath,
-            persistAcrossSessions: existing.ReconnectAtSignIn,
+            persistent: existing.ReconnectAtSignIn,
             replaceExisting: false));
         try
         {
             // If removing the old letter fails, the new one is disconnected again so the drive is
             // not left mapped twice, and the error is rethrown to the caller.
-            await Task.Run(() => _driveService.Disconnect(existing.DriveLetter, updateProfile: true, updatePersistentRegistration: true));
+            await Task.Run(() => _driveService.Disconnect(existing.DriveLetter, removePersistentMapping: true, force: true));
         }
         catch
         {
@@ -1330,6 +1331,15 @@ public partial class MainWindow : Window
         return false;
     }
 
+    /// <summary>
+    /// The visual parent of a Visual or Visual3D, else the logical parent, since a click's
+    /// OriginalSource can be a content element such as a Run.
+    /// </summary>
+    private static DependencyObject? GetParent(DependencyObject element)
+        => element is Visual or System.Windows.Media.Media3D.Visual3D
+            ? VisualTreeHelper.GetParent(element)
+            : LogicalTreeHelper.GetParent(element);
+
     private static void OpenDrive(string driveLetter)
     {
         // The trailing backslash makes Explorer open the drive root, e.g. "S:\".
@@ -1375,8 +1385,8 @@ public partial class MainWindow : Window
             // Tray actions may come from outside the dispatcher, so reconnect is marshalled onto
             // the UI thread with Dispatcher.Invoke.
             _tray = new TrayService(
-                showWindow: ShowFromTray,
-                reconnectNow: () =>
+                show: ShowFromTray,
+                reconnect: () =>
                 {
                     Dispatcher.Invoke(() => ReconnectSavedProfiles(showSummary: true));
                 },
@@ -1529,6 +1539,10 @@ public partial class MainWindow : Window
 
         _diagnostics.Write("automation_complete", $"Checked={profiles.Count}; already connected={alreadyConnected}; restored={reconnected}; failed={failed}.");
         RefreshLogView();
+        if (failed > 0 && _settings.NotifyOnReconnectFailure)
+        {
+            _tray?.NotifyFailure($"{failed} saved connection(s) could not be reconnected.");
+        }
 
         if (showSummary)
         {

@@ -1,0 +1,7 @@
+namespace DorviTia.Models;
+
+public enum ImportConflictChoice
+{
+    MoveExisting,
+    MoveImported
+}

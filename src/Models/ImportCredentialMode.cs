@@ -1,0 +1,8 @@
+namespace DorviTia.Models;
+
+public enum ImportCredentialMode
+{
+    CurrentWindowsAccount,
+    OneAccountForAll,
+    PerDrive
+}
