@@ -6,7 +6,7 @@ namespace DorviTia.Models;
 public sealed class AppSettings
 {
     public string LicenseTier { get; set; } = "Free";
-    public bool ReconnectOnLaunch { get; set; } = true;
+    public bool ReconnectOnLaunch { get; set; }
     public bool PeriodicReconnectEnabled { get; set; }
     public bool StartWithWindows { get; set; }
     public bool StartMinimized { get; set; }
