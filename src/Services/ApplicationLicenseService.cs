@@ -47,11 +47,11 @@ public sealed class ApplicationLicenseService : IDisposable
     public DateTimeOffset? Expires => _cache?.Expires;
     public DateTimeOffset? LastVerified => _cache?.LastVerified;
 
-    public async Task InitializeAsync()
-    {
-        _cache = ReadCache();
-        await CheckInAsync();
-    }
+    /// <summary>
+    /// The constructor has already loaded the cached activation, so that its details show before
+    /// this runs; this verifies it with the server.
+    /// </summary>
+    public Task InitializeAsync() => CheckInAsync();
 
     public async Task<bool> ActivateAsync(string email, string licenseKey)
     {
