@@ -414,22 +414,24 @@ public partial class MainWindow : Window
         editor.SetPaidFeaturesEnabled(IsPaidFeatureEnabled);
         if (editor.ShowDialog() != true) return;
 
-        await ConnectEditedProfileAsync(editor);
+        await ConnectEditedProfileAsync(editor, profile);
     }
 
     /// <summary>
     /// Maps the profile from the editor and saves it only after success, so a failed attempt never
-    /// alters the stored profile.
+    /// alters the stored profile. original is the saved profile the editor was opened with, null
+    /// when adding.
     /// </summary>
-    private async Task ConnectEditedProfileAsync(ConnectionEditorWindow editor)
+    private async Task ConnectEditedProfileAsync(ConnectionEditorWindow editor, ConnectionProfile? original = null)
     {
         ConnectionProfile profile = editor.Profile;
         // When the editor has no new password for an alternate account, the stored encrypted one
-        // is decrypted and reused.
+        // is reused, decrypted with the identity of the profile it was saved under, since the edit
+        // may have changed the letter, path or username.
         string? password = editor.TakePassword();
         if (!profile.UseCurrentWindowsCredentials && string.IsNullOrEmpty(password) && profile.HasSavedCredential)
         {
-            password = _credentialService.Decrypt(profile.EncryptedPassword, profile.CredentialIdentity);
+            password = _credentialService.Decrypt(profile.EncryptedPassword, (original ?? profile).CredentialIdentity);
         }
 
         ConnectionOperationResult result = await _connectionEngine.MapAsync(
@@ -1309,7 +1311,8 @@ public partial class MainWindow : Window
         // Blank space in the dashboard should always return the app to Add.
         bool selectedAnotherDrive = ItemsControl.ContainerFromElement(MappedDrivesList, source) is ListViewItem;
         bool interactingWithMappingForm = IsDescendantOf(source, MappingCard);
-        bool actionButton = IsDescendantOf(source, OpenSelectedButton) || IsDescendantOf(source, DisconnectSelectedButton);
+        bool actionButton = IsDescendantOf(source, EditSelectedButton) || IsDescendantOf(source, ReconnectSelectedButton) ||
+            IsDescendantOf(source, OpenSelectedButton) || IsDescendantOf(source, DisconnectSelectedButton);
 
         // Any other click leaves remap mode without moving focus.
         if (!selectedAnotherDrive && !interactingWithMappingForm && !actionButton)
