@@ -1402,6 +1402,8 @@ public partial class MainWindow : Window
         StartMinimizedCheck.IsChecked = _settings.StartMinimized;
         OpenAfterDefaultCheck.IsChecked = _settings.OpenAfterMappingByDefault;
         OpenAfterCheck.IsChecked = _settings.OpenAfterMappingByDefault;
+        _checkUpdatesOnLaunchCheck!.IsChecked = _settings.CheckForUpdatesOnLaunch;
+        _automaticUpdateChecksCheck!.IsChecked = _settings.AutomaticUpdateChecks;
         SaveCredentialCheck.IsChecked = false;
         // Falls back to the 5-minute entry when the stored interval is not in the list.
         SelectReconnectInterval(_settings.ReconnectIntervalMinutes);
