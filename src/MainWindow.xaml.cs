@@ -425,77 +425,87 @@ public partial class MainWindow : Window
     private async Task ConnectEditedProfileAsync(ConnectionEditorWindow editor, ConnectionProfile? original = null)
     {
         ConnectionProfile profile = editor.Profile;
-        // When the editor has no new password for an alternate account, the stored encrypted one
-        // is reused, decrypted with the identity of the profile it was saved under, since the edit
-        // may have changed the letter, path or username.
-        string? password = editor.TakePassword();
-        if (!profile.UseCurrentWindowsCredentials && string.IsNullOrEmpty(password) && profile.HasSavedCredential)
+        try
         {
-            password = _credentialService.Decrypt(profile.EncryptedPassword, (original ?? profile).CredentialIdentity);
-        }
-
-        ConnectionOperationResult result = await _connectionEngine.MapAsync(
-            profile,
-            password,
-            editor.ReplaceExisting,
-            TimeSpan.FromSeconds(_settings.OperationTimeoutSeconds));
-
-        // Error 1219 is the case in which Windows already holds a session to that server under
-        // another credential identity.
-        if (!result.Success && result.WindowsErrorCode == 1219)
-        {
-            // If any lettered drive on that server is still mapped, sessions are not dropped, so
-            // those drives are kept and only the message is replaced.
-            if (_driveService.HasMappedDriveOnServer(profile.RemotePath))
+            // When the editor has no new password for an alternate account, the stored encrypted one
+            // is reused, decrypted with the identity of the profile it was saved under, since the edit
+            // may have changed the letter, path or username.
+            string? password = editor.TakePassword();
+            if (!profile.UseCurrentWindowsCredentials && string.IsNullOrEmpty(password) && profile.HasSavedCredential)
             {
-                result = result with
+                password = _credentialService.Decrypt(profile.EncryptedPassword, (original ?? profile).CredentialIdentity);
+            }
+
+            ConnectionOperationResult result = await _connectionEngine.MapAsync(
+                profile,
+                password,
+                editor.ReplaceExisting,
+                TimeSpan.FromSeconds(_settings.OperationTimeoutSeconds));
+
+            // Error 1219 is the case in which Windows already holds a session to that server under
+            // another credential identity.
+            if (!result.Success && result.WindowsErrorCode == 1219)
+            {
+                // If any lettered drive on that server is still mapped, sessions are not dropped, so
+                // those drives are kept and only the message is replaced.
+                if (_driveService.HasMappedDriveOnServer(profile.RemotePath))
                 {
-                    Message = "Windows is already using different credentials for this server. Existing drives on that server were preserved. Disconnect those drives individually before changing the server credential identity."
-                };
+                    result = result with
+                    {
+                        Message = "Windows is already using different credentials for this server. Existing drives on that server were preserved. Disconnect those drives individually before changing the server credential identity."
+                    };
+                }
+                else if (MessageBox.Show(this,
+                    "Windows has a hidden or visible session to the server for " + profile.RemotePath +
+                    " using another credential identity. This session may exist even when no drive letter is mapped.\n\n" +
+                    "Disconnect sessions to only this server and retry?",
+                    "Different credentials already in use",
+                    MessageBoxButton.YesNo,
+                    MessageBoxImage.Warning) == MessageBoxResult.Yes)
+                {
+                    // Runs on a worker thread so the window stays responsive; the retry forces
+                    // replaceExisting because the letter may have been partly claimed.
+                    await Task.Run(() => _driveService.DisconnectActiveConnectionsToServer(profile.RemotePath));
+                    result = await _connectionEngine.MapAsync(
+                        profile,
+                        password,
+                        replaceExisting: true,
+                        TimeSpan.FromSeconds(_settings.OperationTimeoutSeconds));
+                }
             }
-            else if (MessageBox.Show(this,
-                "Windows has a hidden or visible session to the server for " + profile.RemotePath +
-                " using another credential identity. This session may exist even when no drive letter is mapped.\n\n" +
-                "Disconnect sessions to only this server and retry?",
-                "Different credentials already in use",
-                MessageBoxButton.YesNo,
-                MessageBoxImage.Warning) == MessageBoxResult.Yes)
+
+            if (!result.Success)
             {
-                // Runs on a worker thread so the window stays responsive; the retry forces
-                // replaceExisting because the letter may have been partly claimed.
-                await Task.Run(() => _driveService.DisconnectActiveConnectionsToServer(profile.RemotePath));
-                result = await _connectionEngine.MapAsync(
-                    profile,
-                    password,
-                    replaceExisting: true,
-                    TimeSpan.FromSeconds(_settings.OperationTimeoutSeconds));
+                MessageBox.Show(this, result.Message, "Connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
+                SetStatus(result.Message, false);
+                return;
             }
-        }
 
-        if (!result.Success)
+            // The password is encrypted only after a successful connection and only when the user
+            // asked to save it for an alternate account.
+            if (!profile.UseCurrentWindowsCredentials && !string.IsNullOrEmpty(password) && editor.SaveCredential)
+            {
+                profile.EncryptedPassword = _credentialService.Encrypt(password, profile.CredentialIdentity);
+            }
+            // Clearing LastError and stamping the time mark the profile as last known good before it
+            // is upserted.
+            profile.LastConnectedAt = DateTimeOffset.Now;
+            profile.LastError = null;
+            _profileService.UpsertProfile(profile);
+            RefreshSavedProfiles();
+            RefreshMappedDrives();
+            PopulateDriveLetters();
+            SetStatus($"{profile.DriveLetter} connected.", true);
+
+            if (editor.OpenAfterConnecting) OpenDrive(profile.DriveLetter);
+        }
+        catch (Exception ex)
         {
-            MessageBox.Show(this, result.Message, "Connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
-            SetStatus(result.Message, false);
-            return;
+            // Decrypting, closing server sessions or saving may throw; the error is shown here
+            // instead of escaping the async void click handler.
+            SetStatus(ex.Message, false);
+            MessageBox.Show(this, ex.Message, "Connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
         }
-
-        // The password is encrypted only after a successful connection and only when the user
-        // asked to save it for an alternate account.
-        if (!profile.UseCurrentWindowsCredentials && !string.IsNullOrEmpty(password) && editor.SaveCredential)
-        {
-            profile.EncryptedPassword = _credentialService.Encrypt(password, profile.CredentialIdentity);
-        }
-        // Clearing LastError and stamping the time mark the profile as last known good before it
-        // is upserted.
-        profile.LastConnectedAt = DateTimeOffset.Now;
-        profile.LastError = null;
-        _profileService.UpsertProfile(profile);
-        RefreshSavedProfiles();
-        RefreshMappedDrives();
-        PopulateDriveLetters();
-        SetStatus($"{profile.DriveLetter} connected.", true);
-
-        if (editor.OpenAfterConnecting) OpenDrive(profile.DriveLetter);
     }
 
     /// <summary>
@@ -1417,6 +1427,8 @@ public partial class MainWindow : Window
             // Awaited before reconnecting, so a required update can shut the app down before any
             // drive is touched.
             await CheckForUpdatesAsync(showUpdatePrompt: true);
+            // A required update has already started the shutdown, so no drive is touched.
+            if (_forceExit) return;
         }
 
         // A --startup launch forces the check even with ReconnectOnLaunch off;
@@ -1829,6 +1841,7 @@ public partial class MainWindow : Window
         PaidLicensePanel.Visibility = paid ? Visibility.Visible : Visibility.Collapsed;
         RefreshLicenseView();
         ApplyLicenseGates();
+        ConfigureReconnectTimer();
     }
 
     /// <summary>
@@ -1850,6 +1863,7 @@ public partial class MainWindow : Window
         }
         RefreshLicenseView();
         ApplyLicenseGates();
+        ConfigureReconnectTimer();
         MessageBox.Show(this,
             _licenseService.Status,
             ok ? "License verified" : "License verification failed",
@@ -1866,6 +1880,7 @@ public partial class MainWindow : Window
         _diagnostics.Write("license_check", _licenseService.Status);
         RefreshLicenseView();
         ApplyLicenseGates();
+        ConfigureReconnectTimer();
         MessageBox.Show(this, _licenseService.Status, "License check", MessageBoxButton.OK,
             _licenseService.IsPaidValid ? MessageBoxImage.Information : MessageBoxImage.Warning);
     }
@@ -1883,6 +1898,7 @@ public partial class MainWindow : Window
         _diagnostics.Write("license_deactivation", _licenseService.Status);
         RefreshLicenseView();
         ApplyLicenseGates();
+        ConfigureReconnectTimer();
     }
 
     private void RefreshLicenseView()

@@ -97,7 +97,18 @@ public sealed class ProfileService
         File.WriteAllText(temp, JsonSerializer.Serialize(value, JsonOptions));
         // The current file is copied to the backup before being replaced, so the backup always
         // holds the previous good save.
-        if (File.Exists(path)) File.Copy(path, path + ".backup", overwrite: true);
+        if (File.Exists(path))
+        {
+            try
+            {
+                Load<T>(path);
+                File.Copy(path, path + ".backup", overwrite: true);
+            }
+            catch (JsonException)
+            {
+                // A damaged live file is not copied, so the good backup it fell back to stays.
+            }
+        }
         File.Move(temp, path, overwrite: true);
     }
 

@@ -55,5 +55,10 @@ public class ProfileServiceTests
         ConnectionProfile recovered = Assert.Single(service.LoadProfiles());
         Assert.Equal("S:", recovered.DriveLetter);
         Assert.True(recovered.HasSavedCredential);
+
+        // A save made after the fallback keeps the good backup instead of copying the damage over it.
+        service.UpsertProfile(new ConnectionProfile { DriveLetter = "U:", RemotePath = @"\\srv\three" });
+        File.WriteAllText(Path.Combine(_folder, "connections.json"), "{ damaged");
+        Assert.Equal("S:", Assert.Single(service.LoadProfiles()).DriveLetter);
     }
 }
