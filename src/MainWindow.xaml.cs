@@ -662,7 +662,7 @@ public partial class MainWindow : Window
                     username,
                     password);
             }
-            catch (System.ComponentModel.Win32Exception ex)
+            catch (Win32Exception ex)
                 when (ex.NativeErrorCode == 1219 && _remapDriveLetter is not null)
             {
                 var confirmed = MessageBox.Show(this,
@@ -946,7 +946,7 @@ public partial class MainWindow : Window
             }
 
             // Relies on the dialog setting SelectedNewLetter whenever it returns true.
-            string newLetter = conflict.SelectedNewLetter!;
+            string newLetter = conflict.SelectedNewLetter;
             reserved.Add(newLetter);
             // Moving the imported row releases its original letter from the reserved set;
             // otherwise the existing drive is queued to move to the new letter.
@@ -1077,7 +1077,7 @@ public partial class MainWindow : Window
                 username,
                 password));
         }
-        catch (System.ComponentModel.Win32Exception ex)
+        catch (Win32Exception ex)
             when (ex.NativeErrorCode == 1219)
         {
             // A lettered drive on the same server blocks the retry, so existing mappings are never
@@ -1638,7 +1638,7 @@ public partial class MainWindow : Window
     {
         // Returns quietly if the Updates tab was never built.
         if (_updateStatusTitle is null) return;
-        _updateStatusTitle!.Text = "Checking for updates…";
+        _updateStatusTitle.Text = "Checking for updates…";
         _updateStatusText!.Text = "Contacting Galmenix securely.";
         _lastUpdateResult = await _updateService.CheckAsync();
         UpdateCheckResult result = _lastUpdateResult;

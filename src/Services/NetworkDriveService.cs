@@ -62,9 +62,9 @@ public sealed class NetworkDriveService
         }
     }
 
-    public IReadOnlyList<Models.MappedDrive> GetMappedDrives()
+    public IReadOnlyList<MappedDrive> GetMappedDrives()
     {
-        var drives = new List<Models.MappedDrive>();
+        var drives = new List<MappedDrive>();
         // Only drives Windows reports as network drives are listed; local and removable drives are
         // skipped.
         foreach (DriveInfo drive in DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Network))
@@ -74,7 +74,7 @@ public sealed class NetworkDriveService
             // IsReady can throw for a disconnected share; such a drive is shown as unavailable
             // instead of aborting the list.
             try { ready = drive.IsReady; } catch (IOException) { }
-            drives.Add(new Models.MappedDrive
+            drives.Add(new MappedDrive
             {
                 DriveLetter = letter,
                 RemotePath = TryGetRemoteName(letter) ?? "Network drive",
