@@ -1488,10 +1488,10 @@ public partial class MainWindow : Window
             return;
         }
 
-        IReadOnlyList<MappedDrive> connectedDrives = _driveService.GetMappedDrives();
+        IReadOnlyList<MappedDrive> mappedDrives = _driveService.GetMappedDrives();
         // Only drives with Status "Connected" count as up; a listed but disconnected drive is
         // remapped.
-        var connected = connectedDrives
+        var connected = mappedDrives
             .Where(d => d.Status == "Connected")
             .Select(d => d.DriveLetter)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
