@@ -21,7 +21,7 @@ namespace DorviTia
         /// Null when adding. When set, it switches the window to edit mode and supplies the values
         /// kept across the save.
         /// </summary>
-        private readonly ConnectionProfile _existing;
+        private readonly ConnectionProfile? _existing;
 
         public bool OpenAfterConnecting => OpenCheck.IsChecked == true;
 
@@ -35,7 +35,7 @@ namespace DorviTia
         /// </summary>
         public ConnectionProfile Profile { get; private set; } = new ConnectionProfile();
 
-        public ConnectionEditorWindow(IEnumerable<string> availableLetters, ConnectionProfile existing = null)
+        public ConnectionEditorWindow(IEnumerable<string> availableLetters, ConnectionProfile? existing = null)
         {
             InitializeComponent();
             _existing = existing;
