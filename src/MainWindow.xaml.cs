@@ -157,7 +157,6 @@ public partial class MainWindow : Window
             _diagnostics.Write("license_check", _licenseService.Status);
             RefreshLicenseView();
             ApplyLicenseGates();
-            ConfigureReconnectTimer();
             RefreshLogView();
         };
         // Timer-driven checks show the prompt but skip the up-to-date message box.
@@ -1418,7 +1417,6 @@ public partial class MainWindow : Window
         // Falls back to the 5-minute entry when the stored interval is not in the list.
         SelectReconnectInterval(_settings.ReconnectIntervalMinutes);
         RefreshSavedProfiles();
-        ConfigureReconnectTimer();
         ConfigureUpdateTimer();
         RefreshLogView();
 
@@ -1841,7 +1839,6 @@ public partial class MainWindow : Window
         PaidLicensePanel.Visibility = paid ? Visibility.Visible : Visibility.Collapsed;
         RefreshLicenseView();
         ApplyLicenseGates();
-        ConfigureReconnectTimer();
     }
 
     /// <summary>
@@ -1863,7 +1860,6 @@ public partial class MainWindow : Window
         }
         RefreshLicenseView();
         ApplyLicenseGates();
-        ConfigureReconnectTimer();
         MessageBox.Show(this,
             _licenseService.Status,
             ok ? "License verified" : "License verification failed",
@@ -1880,7 +1876,6 @@ public partial class MainWindow : Window
         _diagnostics.Write("license_check", _licenseService.Status);
         RefreshLicenseView();
         ApplyLicenseGates();
-        ConfigureReconnectTimer();
         MessageBox.Show(this, _licenseService.Status, "License check", MessageBoxButton.OK,
             _licenseService.IsPaidValid ? MessageBoxImage.Information : MessageBoxImage.Warning);
     }
@@ -1898,7 +1893,6 @@ public partial class MainWindow : Window
         _diagnostics.Write("license_deactivation", _licenseService.Status);
         RefreshLicenseView();
         ApplyLicenseGates();
-        ConfigureReconnectTimer();
     }
 
     private void RefreshLicenseView()
@@ -1920,7 +1914,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Disables the Paid-only automation controls without changing their stored values and explains
-    /// why in a tooltip.
+    /// why in a tooltip, and starts or stops the reconnect timer to match the licence.
     /// </summary>
     private void ApplyLicenseGates()
     {
@@ -1941,6 +1935,7 @@ public partial class MainWindow : Window
             // Disabled WPF controls show no tooltip unless ShowOnDisabled is set.
             ToolTipService.SetShowOnDisabled(control, true);
         }
+        ConfigureReconnectTimer();
     }
 
     /// <summary>
